@@ -60,8 +60,7 @@ namespace CSSample
 
             if (results == null) return; //something is Very Wrong
 
-            if (OPC.Common.HRESULTS.Failed(results[0].Error) ||
-                OPC.Common.HRESULTS.Failed(results[1].Error))
+            if (Array.Exists(results, r => OPC.Common.HRESULTS.Failed(r.Error)))
             {
                 Console.WriteLine("OPC Tester: AddItems - some failed");
                 theGrp.Remove(true);
@@ -159,9 +158,8 @@ namespace CSSample
             // with operator lt. float.Parse uses the current culture's decimal separator.
             int pos = strcond.LastIndexOf(";");
             float limit = float.Parse(strcond.Substring(pos + 1));
-            // Operators are found by substring in the order gt, lt, le, ge, ee, ne. The first one
-            // found anywhere in the string wins, tag name included.
-            if (strcond.Contains("gt;"))
+            // The operator is the middle field, looked for in the order gt, lt, le, ge, ee, ne.
+            if (strcond.Contains(";gt;"))
             {
                 if (currentValues[index] > limit)
                 { return true; }
@@ -169,7 +167,7 @@ namespace CSSample
 
             }
 
-            else if (strcond.Contains("lt;"))
+            else if (strcond.Contains(";lt;"))
             {
                 
                 if (currentValues[index] < limit)
@@ -177,21 +175,21 @@ namespace CSSample
                 else { return false; }
             }
 
-            else if (strcond.Contains("le;"))
+            else if (strcond.Contains(";le;"))
             {
                 if (currentValues[index] <= limit)
                 { return true; }
                 else { return false; }
             }
 
-            else if (strcond.Contains("ge;"))
+            else if (strcond.Contains(";ge;"))
             {
                 if (currentValues[index] >= limit)
                 { return true; }
                 else { return false; }
             }
 
-            else if (strcond.Contains("ee;"))
+            else if (strcond.Contains(";ee;"))
             {
                 // Exact float equality, so ee only matches values that equal the parsed limit
                 // exactly.
@@ -200,7 +198,7 @@ namespace CSSample
                 else { return false; }
             }
 
-            else if (strcond.Contains("ne;"))
+            else if (strcond.Contains(";ne;"))
             {
                 if (!(currentValues[index] == limit))
                 { return true; }
