@@ -170,7 +170,7 @@ namespace OPC.Data
                 ReadCompleteEventArgs e = new ReadCompleteEventArgs();
                 e.groupHandleClient = handleClient;
                 e.transactionID = transactionID;
-                e.sts = read.Select(def => State(def, values)).ToArray();
+                e.sts = read.Select(def => State(def, values.GetValueOrDefault(def.ItemID))).ToArray();
                 bool good = e.sts.All(s => s.Quality == QualityGood);
                 e.masterError = good ? HRESULTS.S_OK : HRESULTS.S_FALSE;
                 e.masterQuality = good ? QualityGood : (short)0;
@@ -211,7 +211,7 @@ namespace OPC.Data
                     values.TryGetValue(item.Value.ItemID, out value);
                     if (sent.TryGetValue(item.Key, out old) && old == value) continue;
                     sent[item.Key] = value;
-                    changed.Add(State(item.Value, values));
+                    changed.Add(State(item.Value, value));
                 }
                 if (changed.Count > 0)
                     DataChanged?.Invoke(this, new DataChangeEventArgs { sts = changed.ToArray() });
@@ -220,13 +220,13 @@ namespace OPC.Data
 
         private const short QualityGood = 0xC0;
 
-        private static OPCItemState State(OPCItemDef def, Dictionary<string, string> values)
+        // text is null when the item's line is gone from the file.
+        private static OPCItemState State(OPCItemDef def, string text)
         {
             OPCItemState state = new OPCItemState();
             state.HandleClient = def.HandleClient;
             state.TimeStamp = DateTime.Now;
-            string text;
-            if (!values.TryGetValue(def.ItemID, out text))
+            if (text == null)
             {
                 state.Error = HRESULTS.OPC_E_UNKNOWNITEMID;
                 return state;
