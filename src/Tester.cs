@@ -155,9 +155,9 @@ namespace CSSample
         private static bool checkcond(string strcond, int index)
         {
             // The threshold is the text after the last ';'. For "rot_n;lt;0" that gives limit 0
-            // with operator lt. float.Parse uses the current culture's decimal separator.
+            // with operator lt. The limit is written with a dot decimal, whatever the culture.
             int pos = strcond.LastIndexOf(";");
-            float limit = float.Parse(strcond.Substring(pos + 1));
+            float limit = float.Parse(strcond.Substring(pos + 1), System.Globalization.CultureInfo.InvariantCulture);
             // The operator is the middle field, looked for in the order gt, lt, le, ge, ee, ne.
             if (strcond.Contains(";gt;"))
             {
@@ -213,32 +213,29 @@ namespace CSSample
         private static void telegramsend(string msg)
         {
             if (consoleOut == "yes") Console.WriteLine("tgsend message: " + msg);
-            try
+            string[] abons = ConfigurationManager.AppSettings["abonents"].Split(',');
+            for (int i = 0; i < abons.Length; i++)
             {
-                string[] abons = ConfigurationManager.AppSettings["abonents"].Split(',');
-                for (int i = 0; i < abons.Length; i++)
+                try
                 {
-
-                    WebClient client = new WebClient();
+                    using WebClient client = new WebClient();
                     client.Encoding = Encoding.UTF8;
                     // The time is prepended to the text, giving for example "14:05:09 Pump
-                    // stopped".
-                    string requestUrl = urlPrefix + "?text=" + DateTime.Now.ToString("HH:mm:ss ") + msg + "&chat_id=" + abons[i];
+                    // stopped", and the whole is URL-escaped.
+                    string requestUrl = urlPrefix + "?text=" + Uri.EscapeDataString(DateTime.Now.ToString("HH:mm:ss ") + msg) + "&chat_id=" + abons[i];
 
-                    // One failed request leaves the loop, so later subscribers get nothing for
-                    // this event.
+                    // A failed request is logged, and the later subscribers are still sent to.
                     string result = client.DownloadString(requestUrl);
                     if (consoleOut == "yes") Console.WriteLine(result);
                 }
 
-            }
-
  
-            catch (Exception e)
-            {
-                // The file name has one-second resolution. Two errors in the same second, such as
-                // err_tgend_140509.txt, overwrite each other.
-                File.WriteAllText(@"C:\logs\err_tgend_" + DateTime.Now.ToString("HHmmss") + ".txt", "tgsend: " + e.ToString() + "\n " + e.Message);
+                catch (Exception e)
+                {
+                    // The file name has one-second resolution, so errors in the same second, such as
+                    // err_tgend_140509.txt, are appended to one file.
+                    File.AppendAllText(@"C:\logs\err_tgend_" + DateTime.Now.ToString("HHmmss") + ".txt", "tgsend: " + e.ToString() + "\n " + e.Message);
+                }
             }
  
         }

@@ -136,22 +136,26 @@ namespace Tests
         }
 
         [Fact]
-        public void RefusedSendIsLoggedAndNotRetriedWhileTheConditionHolds()
+        public void EachRefusedSendIsLoggedAndNotRetriedWhileTheConditionHolds()
         {
+            int abonents = Setting("abonents").Split(',').Length;
             List<string> got = new List<string>();
             using HttpListener telegram = Listen(Setting("urlPrefix"), 400, got);
             using Program program = new Program(95, 2);
-            Assert.True(Until(() => Directory.GetFiles(program.Dir, "*err_tgend_*.txt").Length == 1));
+            Assert.True(Until(() => got.Count == abonents));
             program.Tags(96, 2);
             Assert.True(program.Printed(" ih=0 v=96 "));
             Assert.True(program.Ended(true));
-            Assert.Equal(1, got.Count);
+            Assert.Equal(abonents, got.Count);
+            Assert.Equal(abonents, Directory.GetFiles(program.Dir, "*err_tgend_*.txt").Sum(f => File.ReadAllText(f).Split("tgsend: ").Length - 1));
         }
 
-        // In process, with testhost.dll.config: each operator just outside, then just inside its limit.
+        // In process, with testhost.dll.config: each operator just outside, then just inside its limit,
+        // on a machine whose decimal separator is a comma.
         [Fact]
         public void ConditionsFireJustInsideTheirLimitsOnly()
         {
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
             List<string> got = new List<string>();
             using HttpListener telegram = Listen(ConfigurationManager.AppSettings["urlPrefix"], 200, got);
             CSSample.Tester tester = new CSSample.Tester();
